@@ -1,0 +1,178 @@
+using System;
+using System.Runtime.InteropServices;
+using LibSearchFileNameCLR;
+
+internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
+{
+	protected virtual void Dispose(bool disposing)
+	{
+		if (disposing)
+		{
+			destroy();
+		}
+	}
+
+	public void Dispose()
+	{
+		Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+
+	public virtual void clearFileList()
+	{
+		//Clear data
+		if (m_listHeader != null)
+		{
+			tagNote pInfo;
+			do
+			{
+				// The next node is read before the current one is disposed, so the walk never
+				// touches a disposed node.
+				pInfo = m_listHeader.m_next;
+				if (m_listHeader != null)
+					m_listHeader.Dispose();
+				m_listHeader = pInfo;
+			} while (pInfo != null);
+		}
+		m_listHeader = null;
+		m_listLast = null;
+	}
+
+	public virtual void setCallback(IFilterCallback callback)
+	{
+		m_pCallback = callback;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public virtual bool startFilter()
+	{
+		// Signals any running filter to stop; since the loop below resets the event on cancel, a
+		// stale signal left here is cleared by the reset that follows.
+		cancelFilter();
+		NativeMethods.EnterCriticalSection(m_cs);
+		// Resets after taking the lock so a cancel from an earlier run cannot end this one at
+		// once.
+		NativeMethods.ResetEvent(m_stopEvent);
+		int count;
+		tagNote pInfo = m_listHeader;
+		int* chStep = NativeMethods.setCharStep(m_subStr);
+		m_count = 0;
+		bool result = true;
+		// Matching is a substring test per name; a negative result from the search means no match.
+		while (pInfo != null)
+		{
+			//Detect cancel, when this event been signaled
+			if (NativeMethods.WaitForSingleObject(m_stopEvent, 0) == 0)
+			{
+				NativeMethods.ResetEvent(m_stopEvent);
+				result = false;
+				break;
+			}
+
+			count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
+			if (count >= 0)
+			{
+				m_count++;
+				if (m_pCallback != null)
+				{
+					string name = StringConverter.ToCSharpString(pInfo.m_name, 65001);
+					//Callback to caller
+					if (!m_pCallback.FindMeetItem(name, pInfo.m_obj))
+					{
+						// A false return from the caller stops the walk early but still counts as
+						// success and still calls FindDone.
+						break;
+					}
+				}
+			}
+			pInfo = pInfo.m_next;
+		}
+		// FindDone is called on every exit path: completion, cancel or early stop by the caller.
+		if (m_pCallback != null)
+			m_pCallback.FindDone();
+		if (chStep != null)
+			NativeMethods.delete(chStep, 4);
+		NativeMethods.LeaveCriticalSection(m_cs);
+		return result;
+	}
+
+	public virtual void cancelFilter()
+	{
+		NativeMethods.SetEvent(m_stopEvent);
+	}
+
+	public virtual uint getFilterResultCount()
+	{
+		return m_count;
+	}
+
+	public virtual object getFilterResultIndex(ulong index)
+	{
+		int count;
+		// An index equal to the count passes this check; the walk then finds no match and returns
+		// null.
+		if (index > m_count)
+		{
+			return null;
+		}
+
+		tagNote pInfo = m_listHeader;
+
+		// Recomputes matches rather than storing them, so results follow the current key and list,
+		// and the lock is not taken here.
+		int* chStep = NativeMethods.setCharStep(m_subStr);
+		object resultPMFTFI = null;
+		while (pInfo != null)
+		{
+			count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
+			if (count >= 0)
+			{
+				// Post-decrement: index 2 skips the first two matches and returns the third.
+				if (0 == (index--))
+				{
+					resultPMFTFI = pInfo.m_obj;
+					break;
+				}
+			}
+			pInfo = pInfo.m_next;
+		}
+		if (chStep != null)
+			NativeMethods.delete(chStep, 4);
+		return resultPMFTFI;
+	}
+
+	protected uint m_count;
+	protected sbyte* m_subStr;
+	protected tagNote m_listHeader, m_listLast;
+	protected IFilterCallback m_pCallback;
+	protected void* m_stopEvent;
+	protected _RTL_CRITICAL_SECTION* m_cs;
+
+	private void destroy()
+	{
+		//Release CRITICAL_SECTION
+		if (m_cs != null)
+		{
+			NativeMethods.DeleteCriticalSection(m_cs);
+			// The critical section is deleted before its memory is released; it is nulled so a
+			// second destroy does nothing.
+			NativeMethods.delete(m_cs, 24);
+			m_cs = null;
+		}
+
+		clearFileList();
+
+		//Release old key string
+		if (m_subStr != null)
+		{
+			NativeMethods.free(m_subStr);
+			m_subStr = null;
+		}
+		if (m_stopEvent != null)
+		{
+			NativeMethods.CloseHandle(m_stopEvent);
+			m_stopEvent = null;
+		}
+		m_pCallback = null;
+	}
+}

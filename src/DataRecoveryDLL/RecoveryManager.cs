@@ -1,0 +1,201 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Threading;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace DataRecoveryDLL
+{
+    public partial class RecoveryManager : RecoveryManagerBase, IDisposable
+    {
+        // Events
+        private RecoveryProgressChangedEvent m_recoveryProgressHandler;
+        /// <summary>
+        /// Handlers are combined and removed under the instance lock, so concurrent subscribers
+        /// never lose each other's delegate.
+        /// </summary>
+        public event RecoveryProgressChangedEvent RecoveryProgressEvent
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.m_recoveryProgressHandler = (RecoveryProgressChangedEvent)Delegate.Combine(this.m_recoveryProgressHandler, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.m_recoveryProgressHandler = (RecoveryProgressChangedEvent)Delegate.Remove(this.m_recoveryProgressHandler, value);
+            }
+        }
+        protected void raise_RecoveryProgressEvent( object value0, RecoveryProgressMessageEventArgs value1)
+        {
+            // Copy the delegate first so a handler removed on another thread between the null
+            // check and the call cannot cause a null invocation.
+            RecoveryProgressChangedEvent D = this.m_recoveryProgressHandler;
+            if (D != null)
+            {
+                D(value0, value1);
+            }
+        }
+
+        // Instance Fields
+        private bool m_pauseFlag;
+        private bool m_stopFlag;
+        private ulong m_totalSize;
+        private ulong m_progressSize;
+        private FileDataInfo m_curRecoveryFileInfo;
+        private DateTime m_baseDateTime;
+
+        // Static Fields
+        private static string s_invalidPath = new string(Path.GetInvalidPathChars());
+        private static string s_invalidName = new string(Path.GetInvalidFileNameChars());
+
+        public RecoveryManager()
+        {
+            this.m_pauseFlag = false;
+        }
+
+        /// <summary>
+        /// Returns -1 when files or savePath is null and -2 when stopped; otherwise the last
+        /// per-file result, with 3, 4 and 6 cleared to 0 while the relevant partition still exists.
+        /// </summary>
+        public int RecoveryFiles([In] List<FileDataInfo> files, [In] string savePath, [In, MarshalAs(UnmanagedType.U1)] bool cover)
+        {
+            FileDataInfo info = null;
+            // Clears the pause and stop flags and both size counters, so totals from a previous
+            // run never leak into this one.
+            Reset();
+            int num = 0;
+            if ((files != null) && (savePath != null))
+            {
+                int num3 = 0;
+                if (0 < files.Count)
+                {
+                    // Totals every file's size before copying begins, so progress can be measured
+                    // against the whole batch; a stop request ends the sum early.
+                    while (!this.m_stopFlag)
+                    {
+                        // A null entry here would throw, even though the copy loop below skips
+                        // null entries.
+                        FileDataInfo info2 = files[num3];
+                        this.m_totalSize += info2.Size;
+                        num3++;
+                        if (num3 >= files.Count)
+                        {
+                            break;
+                        }
+                    }
+                }
+                DateTime now = DateTime.Now;
+                // Start time of this batch, kept for timing against the progress made.
+                this.m_baseDateTime = now;
+                for (int num2 = 0; (num2 < files.Count) && !this.m_stopFlag; num2++)
+                {
+                    info = files[num2];
+                    this.m_curRecoveryFileInfo = info;
+                    if (info == null)
+                    {
+                        continue;
+                    }
+                    // info is passed by ref, so the callee may replace the entry being processed.
+                    num = RecoveryFile(info.DiskIndex, info.PartitionIndex, savePath, ref info, cover);
+                    // Results 3 and 4 abort the batch only if the source partition has vanished;
+                    // otherwise the failure is absorbed and the next file is tried.
+                    if ((3 == num) || (4 == num))
+                    {
+                        if (!DiskManagerBase.Instance().CheckPartitionIsExist(info.DiskIndex, info.PartitionIndex))
+                        {
+                            break;
+                        }
+                        num = 0;
+                    }
+                    else if (6 == num)
+                    {
+                        // Result 6 is checked against the partition that holds the save path, not
+                        // the source partition.
+                        string path = GlobalFunctions.GetRootPath(savePath);
+                        PartitionDataInfo partitionDataInfo = DiskManagerBase.Instance().GetPartitionDataInfo(path);
+                        if (!DiskManagerBase.Instance().CheckPartitionIsExist(partitionDataInfo))
+                        {
+                            break;
+                        }
+                        num = 0;
+                        Thread.Sleep(10);
+                    }
+                    // Pause is polled every 200 ms between files, so a file already being copied
+                    // is finished before the pause takes effect.
+                    while (this.m_pauseFlag)
+                    {
+                        GlobalFunctions.Sleep(200);
+                    }
+                }
+            }
+            else
+            {
+                num = -1;
+            }
+            // A stop overrides any per-file result, so callers can tell cancellation from failure.
+            if (this.m_stopFlag)
+            {
+                num = -2;
+            }
+            return num;
+        }
+
+        public void Pause()
+        {
+            this.m_pauseFlag = true;
+        }
+
+        public void Resume()
+        {
+            this.m_pauseFlag = false;
+        }
+
+        private void Reset()
+        {
+            this.m_pauseFlag = false;
+            this.m_stopFlag = false;
+            this.m_progressSize = 0L;
+            this.m_totalSize = 0L;
+            this.m_curRecoveryFileInfo = null;
+        }
+
+        /// <summary>
+        /// Replaces characters that are invalid in a path with '_' in the directory part and
+        /// characters invalid in a file name in the name part, so a recovered name can be written
+        /// to disk. Null is returned unchanged.
+        /// </summary>
+        private string InvalidCharsProcessor(string fullName)
+        {
+            string str = fullName;
+            if (fullName != null)
+            {
+                string dir = GlobalFunctions.GetDirectoryPath(fullName);
+                string file = GlobalFunctions.GetFileName(fullName);
+                for (int j = 0; j < s_invalidPath.Length; j++)
+                {
+                    dir = dir.Replace(s_invalidPath[j], '_');
+                }
+                for (int i = 0; i < s_invalidName.Length; i++)
+                {
+                    file = file.Replace(s_invalidName[i], '_');
+                }
+                str = Path.Combine(dir, file);
+            }
+            return str;
+        }
+
+        protected virtual void Dispose([In, MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,334 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace DataRecoveryDLL
+{
+    public partial class ScanManager : SingletonBase, IDisposable
+    {
+        // Events
+        private ScanProgressChangedEvent m_scanProgressHandler;
+        /// <summary>
+        /// Handlers are combined and removed under the instance lock, as in RecoveryManager.
+        /// </summary>
+        public event ScanProgressChangedEvent ScanProgressEvent
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                this.m_scanProgressHandler = (ScanProgressChangedEvent)Delegate.Combine(this.m_scanProgressHandler, value);
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                this.m_scanProgressHandler = (ScanProgressChangedEvent)Delegate.Remove(this.m_scanProgressHandler, value);
+            }
+        }
+        protected void raise_ScanProgressEvent( object value0, ScanProgressMessageEventArgs value1)
+        {
+            ScanProgressChangedEvent D = this.m_scanProgressHandler;
+            if (D != null)
+            {
+                D(value0, value1);
+            }
+        }
+
+        // Instance Fields
+        private Comparison<PartitionDataInfo> m_compartition;
+        private ScanType m_scanType;
+        private ulong m_scanFileCount;
+        private int m_willScanPartitionCount;
+        private int m_curScanPartitionIndex;
+        /// <summary>
+        /// Keyed by string; cleared on every reset.
+        /// </summary>
+        private readonly Dictionary<string, bool> m_deDuplication;
+        private ResultManagerImpl m_resultImpl;
+        private List<string> m_filters;
+        private bool m_stopFlag;
+        private SearchManagerImpl m_searchMgrImpl;
+        private List<PartitionDataInfo> m_scanningParttions;
+        private ulong m_unknownFileCount;
+
+        public ScanManager()
+        {
+            this.m_compartition = null;
+            this.m_deDuplication = new Dictionary<string, bool>();
+            this.m_resultImpl = new ResultManagerImpl();
+            this.m_filters = new List<string>();
+            this.m_searchMgrImpl = new SearchManagerImpl();
+            this.m_scanningParttions = new List<PartitionDataInfo>();
+            this.m_unknownFileCount = 0L;
+            this.m_resultImpl.SetSearchObj(this.m_searchMgrImpl);
+        }
+
+        private void ReleaseResources()
+        {
+            ResultManagerImpl m_resultImpl = this.m_resultImpl;
+            if (m_resultImpl != null)
+            {
+                m_resultImpl.Dispose();
+                this.m_resultImpl = null;
+            }
+            List<string> m_filters = this.m_filters;
+            if (m_filters != null)
+            {
+                IDisposable disposable = m_filters as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+                this.m_filters = null;
+            }
+            SearchManagerImpl m_searchMgrImpl = this.m_searchMgrImpl;
+            if (m_searchMgrImpl != null)
+            {
+                m_searchMgrImpl.Dispose();
+                this.m_searchMgrImpl = null;
+            }
+            List<PartitionDataInfo> m_scanningParttions = this.m_scanningParttions;
+            if (m_scanningParttions != null)
+            {
+                IDisposable disposable2 = m_scanningParttions as IDisposable;
+                if (disposable2 != null)
+                {
+                    disposable2.Dispose();
+                }
+                this.m_scanningParttions = null;
+            }
+        }
+
+        /// <summary>
+        /// Returns -1 for a null partition and -2 when it has no disk info; otherwise resets all
+        /// prior results and scans just this partition with its drive root as the tree's top node.
+        /// </summary>
+        public int ScanTarget([In] PartitionDataInfo partition, [In] ScanMode scanMode)
+        {
+            int num2;
+            if (partition == null)
+            {
+                num2 = -1;
+            }
+            else if (partition.DiskInfo == null)
+            {
+                num2 = -2;
+            }
+            else
+            {
+                this.Reset();
+                List<FolderDataInfo> lists = this.StructureRootNodes(partition);
+                // With one preset root, whole-tree mode lets the drive root attach under Root.
+                this.m_resultImpl.SetAssemblyMode(DataTreeMode.TAG_TREE_MODE_ALL, lists);
+                this.m_scanningParttions.Add(partition);
+                num2 = this.ScanPartition(partition, scanMode);
+            }
+            return num2;
+        }
+
+        public IResultManager GetScanResult()
+        {
+            return this.m_resultImpl;
+        }
+
+        public ulong GetCurrentScanFileCount()
+        {
+            return this.m_scanFileCount;
+        }
+
+        public void ClearData()
+        {
+            this.Reset();
+        }
+
+        public List<PartitionDataInfo> GetScanningPartitions()
+        {
+            return this.m_scanningParttions;
+        }
+
+        public ISearchManager GetSearchManager()
+        {
+            return this.m_searchMgrImpl;
+        }
+
+
+
+        /// <summary>
+        /// Also clears the result tree and the search index, so results from a previous scan never
+        /// mix with the new ones.
+        /// </summary>
+        private void Reset()
+        {
+            this.m_scanFileCount = 0L;
+            // Defaults to one partition; ScanPartitions overwrites this with the real count.
+            this.m_willScanPartitionCount = 1;
+            this.m_curScanPartitionIndex = 0;
+            this.m_deDuplication.Clear();
+            this.m_resultImpl.ClearData();
+            this.m_filters.Clear();
+            this.m_stopFlag = false;
+            this.m_searchMgrImpl.CleanData();
+            this.m_scanningParttions.Clear();
+            this.m_unknownFileCount = 0L;
+        }
+
+        /// <summary>
+        /// Collects every partition of every local disk, sorted by drive letter, then scans them in
+        /// that order.
+        /// </summary>
+        private int ScanTargetPC([In] ScanMode scanMode)
+        {
+            int num;
+            List<PartitionDataInfo> partitionLists = new List<PartitionDataInfo>();
+            int localDiskCount = DiskManagerBase.Instance().GetLocalDiskCount();
+            int num4 = 0;
+            if (0 < localDiskCount)
+            {
+                do
+                {
+                    DiskDataInfo localDiskInfo = DiskManagerBase.Instance().GetLocalDiskInfo(num4);
+                    int count = localDiskInfo.PartitionsInfo.Count;
+                    num = 0;
+                    if (0 < count)
+                    {
+                        do
+                        {
+                            partitionLists.Add(localDiskInfo.PartitionsInfo[num]);
+                            num++;
+                        }
+                        while (num < count);
+                    }
+                    num4++;
+                }
+                while (num4 < localDiskCount);
+            }
+            if (this.m_compartition == null)
+            {
+                this.m_compartition = new Comparison<PartitionDataInfo>(ComparePartition);
+            }
+            partitionLists.Sort(this.m_compartition);
+            this.m_scanningParttions.AddRange(partitionLists);
+            int num2 = this.ScanPartitions(partitionLists, scanMode);
+            if (partitionLists != null)
+            {
+                IDisposable disposable = partitionLists as IDisposable;
+                if (disposable != null)
+                {
+                    disposable.Dispose();
+                }
+            }
+            return num2;
+        }
+
+        private int ScanPartitions([In] List<PartitionDataInfo> partitions, [In] ScanMode scanMode)
+        {
+            if (partitions == null)
+            {
+                return -1;
+            }
+            // Returns -1 for null and 0 for an empty list; otherwise the result of the last
+            // partition scanned.
+            this.m_willScanPartitionCount = partitions.Count;
+            int result = 0;
+            int num2 = 0;
+            if (0 < partitions.Count)
+            {
+                do
+                {
+                    PartitionDataInfo info = partitions[num2];
+                    result = this.ScanPartition(info, scanMode);
+                    // Result 7 or -3 stops the remaining partitions; any other result moves on to
+                    // the next.
+                    if ((7 == result) || (-3 == result))
+                    {
+                        break;
+                    }
+                    num2++;
+                }
+                while (num2 < partitions.Count);
+            }
+            return result;
+        }
+
+
+        /// <summary>
+        /// An empty filter list accepts every path. Otherwise a path is accepted only if it starts
+        /// with one of the filters, ignoring case, and a null path is rejected.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool PathFilter([In] string path)
+        {
+            if (0 != this.m_filters.Count)
+            {
+                if (path == null)
+                {
+                    return false;
+                }
+                int num2 = 0;
+                if (0 < this.m_filters.Count)
+                {
+                    do
+                    {
+                        string str = this.m_filters[num2];
+                        if (0 == path.IndexOf(str, StringComparison.InvariantCultureIgnoreCase))
+                        {
+                            return true;
+                        }
+                        num2++;
+                    }
+                    while (num2 < this.m_filters.Count);
+                }
+                return false;
+            }
+            return true;
+        }
+
+
+        private List<FolderDataInfo> StructureRootNodes([In] PartitionDataInfo info)
+        {
+            List<FolderDataInfo> list = new List<FolderDataInfo>();
+            FolderDataInfo item = new FolderDataInfo();
+            item.Size = 0L;
+            item.Type = ItemType.TAG_ITEM_TYPE_FOLDER;
+            item.Name = info.Name;
+            // The trailing backslash makes FullPath match the drive-root paths produced for files,
+            // so they find this node in the path map.
+            item.FullPath = info.DriveLetter + @"\";
+            item.ChildFolder = new List<FolderDataInfo>();
+            item.ChildFiles = new List<FileDataInfo>();
+            item.AllSubFileCount = 0L;
+            item.IsLostFolder = false;
+            item.ParentFolder = null;
+            item.IsPartitionRoot = true;
+            list.Add(item);
+            return list;
+        }
+
+        /// <summary>
+        /// Orders by drive letter ignoring case; null entries compare as equal to anything.
+        /// </summary>
+        private static int ComparePartition([In] PartitionDataInfo data1, [In] PartitionDataInfo data2)
+        {
+            if ((data1 != null) && (data2 != null))
+            {
+                return String.Compare(data1.DriveLetter, data2.DriveLetter, true);
+            }
+            return 0;
+        }
+
+        protected virtual void Dispose([In, MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                this.ReleaseResources();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
