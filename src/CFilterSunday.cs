@@ -1,9 +1,18 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 using LibSearchFileNameCLR;
 
 internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 {
+	public CFilterSunday()
+	{
+		m_cs = (_RTL_CRITICAL_SECTION*)NativeMethods.@new(24);
+		NativeMethods.InitializeCriticalSection(m_cs);
+		//Manual-reset stop event, not signalled
+		m_stopEvent = NativeMethods.CreateEvent(null, 1, 0, null);
+	}
+
 	protected virtual void Dispose(bool disposing)
 	{
 		if (disposing)
@@ -36,6 +45,40 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 		}
 		m_listHeader = null;
 		m_listLast = null;
+	}
+
+	public virtual void addFile(string name, object obj)
+	{
+		tagNote pInfo = new tagNote();
+		pInfo.m_name = CopyToUtf8(name);
+		pInfo.m_obj = obj;
+		NativeMethods.EnterCriticalSection(m_cs);
+		if (m_listLast == null)
+			m_listHeader = pInfo;
+		else
+			m_listLast.m_next = pInfo;
+		m_listLast = pInfo;
+		NativeMethods.LeaveCriticalSection(m_cs);
+	}
+
+	public virtual void setFilterKey(string key)
+	{
+		//Release old key string
+		if (m_subStr != null)
+			NativeMethods.free(m_subStr);
+		m_subStr = CopyToUtf8(key);
+	}
+
+	/// <summary>
+	/// A zero-terminated UTF-8 copy in memory that NativeMethods.free releases.
+	/// </summary>
+	private static sbyte* CopyToUtf8(string text)
+	{
+		int length = Encoding.UTF8.GetByteCount(text);
+		byte* copy = (byte*)NativeMethods.malloc((ulong)length + 1);
+		Encoding.UTF8.GetBytes(text, new Span<byte>(copy, length));
+		copy[length] = 0;
+		return (sbyte*)copy;
 	}
 
 	public virtual void setCallback(IFilterCallback callback)

@@ -49,6 +49,19 @@ internal class StringConverter
                 data = *(byte**)src;
             bytes[index] = data[index];
         }
+        return Decode(bytes, codePage);
+    }
+
+    /// <summary>
+    /// A zero-terminated narrow string, with the same code pages as the overload above.
+    /// </summary>
+    public unsafe static string ToCSharpString(sbyte* src, uint codePage)
+    {
+        return Decode(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)src).ToArray(), codePage);
+    }
+
+    private static string Decode(byte[] bytes, uint codePage)
+    {
         return codePage switch
         {
             0u => Encoding.ASCII.GetString(bytes),

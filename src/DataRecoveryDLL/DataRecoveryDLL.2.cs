@@ -79,6 +79,22 @@ namespace DataRecoveryDLL
         TAG_SCAN_PLACE_TYPE_COUNT = 5
     }
 
+    /// <summary>
+    /// How found folders join Root: ALL lets a drive root join it, PATH the root sub-folder paths
+    /// and lost folders.
+    /// </summary>
+    [Serializable]
+    public enum DataTreeMode : sbyte
+    {
+        TAG_TREE_MODE_ALL = 0,
+        TAG_TREE_MODE_PATH = 1
+    }
+
+    [Serializable]
+    public enum ScanType : sbyte
+    {
+    }
+
     public delegate void DetectPartitionFormatChangedEvent(object sender, string partitionLetter);
 
     public delegate void RecoveryProgressChangedEvent(object sender, RecoveryProgressMessageEventArgs EventArgs);

@@ -201,8 +201,56 @@ namespace DataRecoveryDLL
         private readonly System.Collections.Generic.List<DiskDataInfo> m_localDisks;
         private readonly System.Collections.Generic.List<DiskDataInfo> m_externalDisks;
 
+        public DiskManager()
+        {
+            m_disks = new System.Collections.Generic.List<DiskDataInfo>();
+            m_localDisks = new System.Collections.Generic.List<DiskDataInfo>();
+            m_externalDisks = new System.Collections.Generic.List<DiskDataInfo>();
+            InitManager();
+        }
+
+        /// <summary>
+        /// Starts the format-change check and the USB check, each on its own background thread.
+        /// </summary>
         private void InitManager()
         {
+            new System.Threading.Thread(PartitionFormatChangeCheck) { IsBackground = true }.Start();
+            new System.Threading.Thread(USBDetectCheck) { IsBackground = true }.Start();
+        }
+
+        // 重新读取磁盘信息
+        public void RefreshDiskData()
+        {
+            m_disks.Clear();
+            m_localDisks.Clear();
+            m_externalDisks.Clear();
+            foreach (NativeMethods.Volume volume in NativeMethods.GetVolumes())
+            {
+                DiskDataInfo disk = m_disks.Find(d => d.Index == volume.DiskIndex);
+                if (disk == null)
+                {
+                    disk = new DiskDataInfo();
+                    disk.Caption = volume.DiskCaption;
+                    disk.Index = volume.DiskIndex;
+                    disk.IsExternal = volume.IsExternal;
+                    disk.PartitionsInfo = new System.Collections.Generic.List<PartitionDataInfo>();
+                    m_disks.Add(disk);
+                    (disk.IsExternal ? m_externalDisks : m_localDisks).Add(disk);
+                }
+                PartitionDataInfo partition = new PartitionDataInfo();
+                partition.Index = disk.Index;
+                partition.Name = volume.Label;
+                FileSystemType type;
+                System.Enum.TryParse("TAG_FILE_SYSTEM_" + volume.FileSystem, true, out type);
+                partition.Type = type;
+                partition.IsSystemPartition = volume.IsSystem;
+                partition.DriveLetter = volume.Letter;
+                partition.TotoalSize = volume.TotalSize;
+                partition.FreeSize = volume.FreeSize;
+                partition.DiskInfo = disk;
+                disk.PartitionsInfo.Add(partition);
+                disk.TotalSize += volume.TotalSize;
+            }
         }
 
         // 取得磁盘总数
@@ -254,6 +302,25 @@ namespace DataRecoveryDLL
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Whether the partition with this number on this disk exists now.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool CheckPartitionIsExist(int diskIndex, int partIndex)
+        {
+            return NativeMethods.GetVolume(diskIndex, partIndex) != null;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public bool CheckPartitionIsExist(PartitionDataInfo partition)
+        {
+            if (partition == null || partition.DiskInfo == null)
+            {
+                return false;
+            }
+            return CheckPartitionIsExist(partition.Index, partition.DiskInfo.PartitionsInfo.IndexOf(partition));
         }
 
         // 获取分区数据信息
@@ -458,6 +525,34 @@ namespace DataRecoveryDLL
                 // The one-second wait sets how fast a change is seen and how often all drives are
                 // queried.
                 System.Threading.Thread.Sleep(1000);
+            }
+        }
+
+        /// <summary>
+        /// Polls the external volumes once a second forever and raises USBDetectMountedEvent with
+        /// the letter of one that appears and USBDetectRemovedEvent with the letter of one that
+        /// goes; what is there when it starts raises nothing.
+        /// </summary>
+        private void USBDetectCheck()
+        {
+            System.Func<System.Collections.Generic.List<string>> get_external_letters = () =>
+                NativeMethods.GetVolumes().FindAll(v => v.IsExternal).ConvertAll(v => v.Letter);
+            System.Collections.Generic.List<string> last_letters = get_external_letters();
+            while (true)
+            {
+                System.Threading.Thread.Sleep(1000);
+                var curr_letters = get_external_letters();
+                foreach (string letter in curr_letters)
+                {
+                    if (!last_letters.Contains(letter))
+                        raise_USBDetectMountedEvent(this, letter);
+                }
+                foreach (string letter in last_letters)
+                {
+                    if (!curr_letters.Contains(letter))
+                        raise_USBDetectRemovedEvent(this, letter);
+                }
+                last_letters = curr_letters;
             }
         }
 

@@ -154,6 +154,74 @@ namespace DataRecoveryDLL
             this.m_pauseFlag = false;
         }
 
+        public void Stop()
+        {
+            this.m_stopFlag = true;
+        }
+
+        /// <summary>
+        /// Copies one file to its path under the drive root below savePath; with cover false a file
+        /// already there is kept. Returns 0, 3 when the source can't be opened, 4 when reading fails
+        /// and 6 when writing fails.
+        /// </summary>
+        private int RecoveryFile(int diskIndex, int partIndex, string savePath, ref FileDataInfo info, [MarshalAs(UnmanagedType.U1)] bool cover)
+        {
+            string relativePath = info.FullPath.Substring(GlobalFunctions.GetRootPath(info.FullPath).Length);
+            string targetPath = InvalidCharsProcessor(Path.Combine(savePath, relativePath.Replace('\\', Path.DirectorySeparatorChar)));
+            if (cover || !File.Exists(targetPath))
+            {
+                Stream source = NativeMethods.OpenVolumeFile(diskIndex, partIndex, info.FullPath);
+                if (source == null)
+                {
+                    return 3;
+                }
+                using (source)
+                {
+                    FileStream target;
+                    try
+                    {
+                        Directory.CreateDirectory(GlobalFunctions.GetDirectoryPath(targetPath));
+                        target = new FileStream(targetPath, FileMode.Create);
+                    }
+                    catch (Exception)
+                    {
+                        return 6;
+                    }
+                    using (target)
+                    {
+                        byte[] buffer = new byte[0x10000];
+                        int read;
+                        do
+                        {
+                            try
+                            {
+                                read = source.Read(buffer, 0, buffer.Length);
+                            }
+                            catch (Exception)
+                            {
+                                return 4;
+                            }
+                            try
+                            {
+                                target.Write(buffer, 0, read);
+                            }
+                            catch (Exception)
+                            {
+                                return 6;
+                            }
+                        }
+                        while (read > 0);
+                    }
+                }
+            }
+            this.m_progressSize += info.Size;
+            RecoveryProgressMessageEventArgs args = new RecoveryProgressMessageEventArgs();
+            args.ProgressRatio = (this.m_totalSize == 0) ? 1.0 : (double)this.m_progressSize / this.m_totalSize;
+            args.CurrentFileInfo = info;
+            this.raise_RecoveryProgressEvent(this, args);
+            return 0;
+        }
+
         private void Reset()
         {
             this.m_pauseFlag = false;

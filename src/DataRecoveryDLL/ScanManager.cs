@@ -127,6 +127,58 @@ namespace DataRecoveryDLL
             return num2;
         }
 
+        /// <summary>
+        /// Scans a place. PC scans every local partition with the tree in whole-tree mode; the
+        /// other places keep only the files below their paths, which hang off Root. Returns -1 when
+        /// the place has no path.
+        /// </summary>
+        public int ScanTarget([In] ScanPlaceType placeType, [In] ScanMode scanMode)
+        {
+            this.Reset();
+            if (placeType != ScanPlaceType.TAG_SCAN_PLACE_TYPE_PC)
+            {
+                List<string> paths = new List<string>();
+                if (placeType == ScanPlaceType.TAG_SCAN_PLACE_TYPE_RECYCLE_BIN)
+                {
+                    DiskManager diskManager = DiskManagerBase.Instance();
+                    for (int i = 0; i < diskManager.GetLocalDiskCount(); i++)
+                    {
+                        foreach (PartitionDataInfo partition in diskManager.GetLocalDiskInfo(i).PartitionsInfo)
+                        {
+                            paths.Add(partition.DriveLetter + @"\$Recycle.Bin");
+                        }
+                    }
+                }
+                else
+                {
+                    string path = NativeMethods.GetKnownFolderPath(placeType switch
+                    {
+                        ScanPlaceType.TAG_SCAN_PLACE_TYPE_DESKTOP => "Desktop",
+                        ScanPlaceType.TAG_SCAN_PLACE_TYPE_DOCUMENT => "Documents",
+                        ScanPlaceType.TAG_SCAN_PLACE_TYPE_DOWNLOAD => "Downloads",
+                        _ => null,
+                    });
+                    if (path != null)
+                    {
+                        paths.Add(path);
+                    }
+                }
+                if (paths.Count == 0)
+                {
+                    return -1;
+                }
+                this.m_filters.AddRange(paths);
+                this.m_resultImpl.SetRootSubFolderPath(paths);
+                this.m_resultImpl.SetAssemblyMode(DataTreeMode.TAG_TREE_MODE_PATH, null);
+            }
+            return this.ScanTargetPC(scanMode);
+        }
+
+        public void Stop()
+        {
+            this.m_stopFlag = true;
+        }
+
         public IResultManager GetScanResult()
         {
             return this.m_resultImpl;
@@ -251,6 +303,59 @@ namespace DataRecoveryDLL
             return result;
         }
 
+
+        /// <summary>
+        /// Lists the partition's files and hands each that PathFilter accepts and that has not been
+        /// seen to the result tree. Returns 0, -3 when stopped and 7 when the partition can't be read.
+        /// </summary>
+        private int ScanPartition([In] PartitionDataInfo partition, [In] ScanMode scanMode)
+        {
+            int partIndex = partition.DiskInfo.PartitionsInfo.IndexOf(partition);
+            var files = NativeMethods.GetVolumeFiles(partition.Index, partIndex);
+            if (files == null)
+            {
+                return 7;
+            }
+            for (int i = 0; i < files.Count; i++)
+            {
+                string path = files[i].DrivePath;
+                if (this.PathFilter(path) && !this.m_deDuplication.ContainsKey(path))
+                {
+                    this.m_deDuplication.Add(path, true);
+                    FileDataInfo info = new FileDataInfo();
+                    info.Name = GlobalFunctions.GetFileName(path);
+                    info.Size = (ulong)files[i].File.Length;
+                    info.Type = ItemType.TAG_ITEM_TYPE_FILE;
+                    info.FullPath = path;
+                    info.SourcePath = path;
+                    info.CreateTime = files[i].File.CreationTime;
+                    info.ModifyTime = files[i].File.LastWriteTime;
+                    info.DiskIndex = partition.Index;
+                    info.PartitionIndex = partIndex;
+                    this.m_resultImpl.AddFileInfo(info);
+                    this.m_scanFileCount++;
+                }
+                this.RaiseScanProgress(scanMode, this.m_curScanPartitionIndex + (i + 1.0) / files.Count);
+                if (this.m_stopFlag)
+                {
+                    return -3;
+                }
+            }
+            this.m_curScanPartitionIndex++;
+            this.RaiseScanProgress(scanMode, this.m_curScanPartitionIndex);
+            return 0;
+        }
+
+        /// <summary>
+        /// Raises ScanProgressEvent with the partitions done so far over all partitions of the scan.
+        /// </summary>
+        private void RaiseScanProgress(ScanMode scanMode, double partitionsDone)
+        {
+            ScanProgressMessageEventArgs args = new ScanProgressMessageEventArgs();
+            args.CurrentScanMode = scanMode;
+            args.ProgressRatio = partitionsDone / this.m_willScanPartitionCount;
+            this.raise_ScanProgressEvent(this, args);
+        }
 
         /// <summary>
         /// An empty filter list accepts every path. Otherwise a path is accepted only if it starts
