@@ -89,6 +89,7 @@ namespace DataRecoveryDLL.Tests
         public void SundaySearchFindsTheFirstMatch()
         {
             Assert.Equal(3, Search("abcabd abd", "abd"));
+            Assert.Equal(1, Search("xabab", "abab"));
             Assert.Equal(8, Search("archive.tar", "tar"));
             Assert.Equal(0, Search("tar", "tar"));
             Assert.Equal(-1, Search("archive.tgz", "tar"));
