@@ -101,41 +101,48 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 		int* chStep = NativeMethods.setCharStep(m_subStr);
 		m_count = 0;
 		bool result = true;
-		// Matching is a substring test per name; a negative result from the search means no match.
-		while (pInfo != null)
+		// The step table and the lock are released even when the caller's callback throws.
+		try
 		{
-			//Detect cancel, when this event been signaled
-			if (NativeMethods.WaitForSingleObject(m_stopEvent, 0) == 0)
+			// Matching is a substring test per name; a negative result from the search means no match.
+			while (pInfo != null)
 			{
-				NativeMethods.ResetEvent(m_stopEvent);
-				result = false;
-				break;
-			}
-
-			count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
-			if (count >= 0)
-			{
-				m_count++;
-				if (m_pCallback != null)
+				//Detect cancel, when this event been signaled
+				if (NativeMethods.WaitForSingleObject(m_stopEvent, 0) == 0)
 				{
-					string name = StringConverter.ToCSharpString(pInfo.m_name, 65001);
-					//Callback to caller
-					if (!m_pCallback.FindMeetItem(name, pInfo.m_obj))
+					NativeMethods.ResetEvent(m_stopEvent);
+					result = false;
+					break;
+				}
+
+				count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
+				if (count >= 0)
+				{
+					m_count++;
+					if (m_pCallback != null)
 					{
-						// A false return from the caller stops the walk early but still counts as
-						// success and still calls FindDone.
-						break;
+						string name = StringConverter.ToCSharpString(pInfo.m_name, 65001);
+						//Callback to caller
+						if (!m_pCallback.FindMeetItem(name, pInfo.m_obj))
+						{
+							// A false return from the caller stops the walk early but still counts as
+							// success and still calls FindDone.
+							break;
+						}
 					}
 				}
+				pInfo = pInfo.m_next;
 			}
-			pInfo = pInfo.m_next;
+			// FindDone is called on every exit path: completion, cancel or early stop by the caller.
+			if (m_pCallback != null)
+				m_pCallback.FindDone();
 		}
-		// FindDone is called on every exit path: completion, cancel or early stop by the caller.
-		if (m_pCallback != null)
-			m_pCallback.FindDone();
-		if (chStep != null)
-			NativeMethods.delete(chStep, 4);
-		NativeMethods.LeaveCriticalSection(m_cs);
+		finally
+		{
+			if (chStep != null)
+				NativeMethods.delete(chStep, 4);
+			NativeMethods.LeaveCriticalSection(m_cs);
+		}
 		return result;
 	}
 

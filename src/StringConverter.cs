@@ -64,7 +64,7 @@ internal class StringConverter
     {
         return codePage switch
         {
-            0u => Encoding.ASCII.GetString(bytes),
+            0u => Encoding.Default.GetString(bytes),
             65000u => Encoding.UTF7.GetString(bytes),
             65001u => Encoding.UTF8.GetString(bytes),
             _ => throw new Exception("\u7f16\u7801\u8f6c\u6362\u672a\u5b9e\u73b0"),

@@ -33,7 +33,7 @@ namespace DataRecoveryDLL.Tests
         }
 
         [Fact]
-        public void FilterFindsNamesHoldingTheKey()
+        public unsafe void FilterFindsNamesHoldingTheKey()
         {
             Callback callback = new Callback();
             IFilterMgr filter = MakeFilter(callback);
@@ -52,6 +52,10 @@ namespace DataRecoveryDLL.Tests
             Assert.Equal(1U, filter.getFilterResultCount());
             GlobalFunctions.ReleaseFilterMgr(filter);
             Assert.Null(GlobalFunctions.CreateFilterMgr(tagFilterStrategy.FILTER_STRATEGY_COUNT));
+
+            // Code page 0 is this system's narrow code page, UTF-8 here.
+            fixed (byte* name = Encoding.UTF8.GetBytes("报告\0"))
+                Assert.Equal("报告", StringConverter.ToCSharpString((sbyte*)name, 0));
         }
 
         [Fact]
@@ -71,6 +75,12 @@ namespace DataRecoveryDLL.Tests
             callback.OnItem = () => true;
             Assert.True(filter.startFilter());
             Assert.Equal(3U, filter.getFilterResultCount());
+
+            // A callback that throws leaves the filter free for the next run on another thread.
+            callback.OnItem = () => throw new System.InvalidOperationException();
+            Assert.Throws<System.InvalidOperationException>(() => filter.startFilter());
+            callback.OnItem = () => true;
+            Assert.True(System.Threading.Tasks.Task.Run(filter.startFilter).Wait(5000));
             GlobalFunctions.ReleaseFilterMgr(filter);
         }
 

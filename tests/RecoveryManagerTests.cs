@@ -62,6 +62,9 @@ namespace DataRecoveryDLL.Tests
             RecoveryManager recovery = RecoveryManager.Instance();
             Assert.Equal(-1, recovery.RecoveryFiles(null, savePath, true));
             Assert.Equal(-1, recovery.RecoveryFiles(files, null, true));
+            // A null entry is passed over, and the file after it is still recovered.
+            Assert.Equal(0, recovery.RecoveryFiles(new List<FileDataInfo> { null, files[0] }, savePath, true));
+            Assert.True(File.Exists(Path.Combine(savePath, "docs", files[0].Name)));
 
             string kept = disks.AddFile("out/docs/a.txt", "kept");
             Assert.Equal(0, recovery.RecoveryFiles(files, savePath, false));

@@ -43,10 +43,13 @@ namespace DataRecoveryDLL.Tests
             result.SetRootSubFolderPath(new List<string> { @"D:\Users\Me" });
             result.AddFileInfo(File(@"D:\users\me\x.txt", 1));
             result.AddFileInfo(File(@"D:\Lost location\z.txt", 1, true));
+            result.AddFileInfo(File(@"D:\other\y.txt", 1));
             result.GetFileList(10);
 
+            // A path outside the listed ones hangs off Root by its drive root.
             List<FolderDataInfo> top = result.GetRootInfo().ChildFolder;
-            Assert.Equal(new[] { "me", "Lost location" }, top.ConvertAll(f => f.Name));
+            Assert.Equal(new[] { "me", "Lost location", @"D:\" }, top.ConvertAll(f => f.Name));
+            Assert.Equal(1UL, top[2].ChildFolder[0].AllSubFileCount);
             Assert.Equal(new[] { true, false }, new[] { top[1].IsLostFolder, top[0].IsLostFolder });
         }
     }

@@ -77,10 +77,12 @@ namespace DataRecoveryDLL
                     // against the whole batch; a stop request ends the sum early.
                     while (!this.m_stopFlag)
                     {
-                        // A null entry here would throw, even though the copy loop below skips
-                        // null entries.
+                        // Null entries are passed over, as the copy loop below skips them.
                         FileDataInfo info2 = files[num3];
-                        this.m_totalSize += info2.Size;
+                        if (info2 != null)
+                        {
+                            this.m_totalSize += info2.Size;
+                        }
                         num3++;
                         if (num3 >= files.Count)
                         {

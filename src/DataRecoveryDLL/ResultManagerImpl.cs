@@ -171,6 +171,8 @@ namespace DataRecoveryDLL
                                 path = GlobalFunctions.GetDirectoryPath(path);
                                 if (path == null)
                                 {
+                                    // The walk passed the drive root, which then hangs off Root.
+                                    flag = true;
                                     break;
                                 }
                             }
@@ -193,8 +195,6 @@ namespace DataRecoveryDLL
                             }
                             else
                             {
-                                // After a null parent ended the walk, path is null and this
-                                // indexer throws.
                                 info6 = this.m_pathsData[path];
                             }
                             if (stack.Count != 0)
