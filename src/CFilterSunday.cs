@@ -96,7 +96,7 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 		// Resets after taking the lock so a cancel from an earlier run cannot end this one at
 		// once.
 		NativeMethods.ResetEvent(m_stopEvent);
-		int count;
+		int position;
 		tagNote pInfo = m_listHeader;
 		int* chStep = NativeMethods.setCharStep(m_subStr);
 		m_count = 0;
@@ -115,8 +115,8 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 					break;
 				}
 
-				count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
-				if (count >= 0)
+				position = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
+				if (position >= 0)
 				{
 					m_count++;
 					if (m_pCallback != null)
@@ -158,7 +158,7 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 
 	public virtual object getFilterResultIndex(ulong index)
 	{
-		int count;
+		int position;
 		// An index equal to the count passes this check; the walk then finds no match and returns
 		// null.
 		if (index > m_count)
@@ -171,16 +171,16 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 		// Recomputes matches rather than storing them, so results follow the current key and list,
 		// and the lock is not taken here.
 		int* chStep = NativeMethods.setCharStep(m_subStr);
-		object resultPMFTFI = null;
+		object result = null;
 		while (pInfo != null)
 		{
-			count = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
-			if (count >= 0)
+			position = NativeMethods.sundaySearch(pInfo.m_name, m_subStr, chStep);
+			if (position >= 0)
 			{
 				// Post-decrement: index 2 skips the first two matches and returns the third.
 				if (0 == (index--))
 				{
-					resultPMFTFI = pInfo.m_obj;
+					result = pInfo.m_obj;
 					break;
 				}
 			}
@@ -188,7 +188,7 @@ internal unsafe partial class CFilterSunday : IFilterMgr, IDisposable
 		}
 		if (chStep != null)
 			NativeMethods.delete(chStep, 4);
-		return resultPMFTFI;
+		return result;
 	}
 
 	protected uint m_count;

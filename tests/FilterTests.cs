@@ -15,7 +15,7 @@ namespace DataRecoveryDLL.Tests
 
             public void FindDone() { DoneCount++; }
 
-            public bool FindMeetItem(string name, object pFIleInfo)
+            public bool FindMeetItem(string name, object fileInfo)
             {
                 Names.Add(name);
                 return OnItem();

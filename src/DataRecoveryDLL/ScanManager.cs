@@ -36,7 +36,7 @@ namespace DataRecoveryDLL
         }
 
         // Instance Fields
-        private Comparison<PartitionDataInfo> m_compartition;
+        private Comparison<PartitionDataInfo> m_partitionComparison;
         private ScanType m_scanType;
         private ulong m_scanFileCount;
         private int m_willScanPartitionCount;
@@ -49,17 +49,17 @@ namespace DataRecoveryDLL
         private List<string> m_filters;
         private bool m_stopFlag;
         private SearchManagerImpl m_searchMgrImpl;
-        private List<PartitionDataInfo> m_scanningParttions;
+        private List<PartitionDataInfo> m_scanningPartitions;
         private ulong m_unknownFileCount;
 
         public ScanManager()
         {
-            this.m_compartition = null;
+            this.m_partitionComparison = null;
             this.m_deDuplication = new Dictionary<string, bool>();
             this.m_resultImpl = new ResultManagerImpl();
             this.m_filters = new List<string>();
             this.m_searchMgrImpl = new SearchManagerImpl();
-            this.m_scanningParttions = new List<PartitionDataInfo>();
+            this.m_scanningPartitions = new List<PartitionDataInfo>();
             this.m_unknownFileCount = 0L;
             this.m_resultImpl.SetSearchObj(this.m_searchMgrImpl);
         }
@@ -88,15 +88,15 @@ namespace DataRecoveryDLL
                 m_searchMgrImpl.Dispose();
                 this.m_searchMgrImpl = null;
             }
-            List<PartitionDataInfo> m_scanningParttions = this.m_scanningParttions;
-            if (m_scanningParttions != null)
+            List<PartitionDataInfo> m_scanningPartitions = this.m_scanningPartitions;
+            if (m_scanningPartitions != null)
             {
-                IDisposable disposable2 = m_scanningParttions as IDisposable;
+                IDisposable disposable2 = m_scanningPartitions as IDisposable;
                 if (disposable2 != null)
                 {
                     disposable2.Dispose();
                 }
-                this.m_scanningParttions = null;
+                this.m_scanningPartitions = null;
             }
         }
 
@@ -121,7 +121,7 @@ namespace DataRecoveryDLL
                 List<FolderDataInfo> lists = this.StructureRootNodes(partition);
                 // With one preset root, whole-tree mode lets the drive root attach under Root.
                 this.m_resultImpl.SetAssemblyMode(DataTreeMode.TAG_TREE_MODE_ALL, lists);
-                this.m_scanningParttions.Add(partition);
+                this.m_scanningPartitions.Add(partition);
                 num2 = this.ScanPartition(partition, scanMode);
             }
             return num2;
@@ -196,7 +196,7 @@ namespace DataRecoveryDLL
 
         public List<PartitionDataInfo> GetScanningPartitions()
         {
-            return this.m_scanningParttions;
+            return this.m_scanningPartitions;
         }
 
         public ISearchManager GetSearchManager()
@@ -221,7 +221,7 @@ namespace DataRecoveryDLL
             this.m_filters.Clear();
             this.m_stopFlag = false;
             this.m_searchMgrImpl.CleanData();
-            this.m_scanningParttions.Clear();
+            this.m_scanningPartitions.Clear();
             this.m_unknownFileCount = 0L;
         }
 
@@ -255,12 +255,12 @@ namespace DataRecoveryDLL
                 }
                 while (num4 < localDiskCount);
             }
-            if (this.m_compartition == null)
+            if (this.m_partitionComparison == null)
             {
-                this.m_compartition = new Comparison<PartitionDataInfo>(ComparePartition);
+                this.m_partitionComparison = new Comparison<PartitionDataInfo>(ComparePartition);
             }
-            partitionLists.Sort(this.m_compartition);
-            this.m_scanningParttions.AddRange(partitionLists);
+            partitionLists.Sort(this.m_partitionComparison);
+            this.m_scanningPartitions.AddRange(partitionLists);
             int num2 = this.ScanPartitions(partitionLists, scanMode);
             if (partitionLists != null)
             {

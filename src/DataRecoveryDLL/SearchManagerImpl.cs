@@ -15,7 +15,7 @@ namespace DataRecoveryDLL
     {
         // Instance Fields
         protected bool m_stopFlag;
-        protected IFilterMgr m_filgerMgr;
+        protected IFilterMgr m_filterMgr;
         protected List<IItemInfoBase> m_resultList;
 
         public SearchManagerImpl()
@@ -23,8 +23,8 @@ namespace DataRecoveryDLL
             this.m_stopFlag = false;
             // Filter manager built with the Sunday string-matching strategy; this instance is
             // registered as its callback.
-            this.m_filgerMgr = GlobalFunctions.CreateFilterMgr(tagFilterStrategy.FILTER_STRATEGY_SUNDAY);
-            this.m_filgerMgr.setCallback(this);
+            this.m_filterMgr = GlobalFunctions.CreateFilterMgr(tagFilterStrategy.FILTER_STRATEGY_SUNDAY);
+            this.m_filterMgr.setCallback(this);
             this.m_resultList = new List<IItemInfoBase>();
         }
 
@@ -34,11 +34,11 @@ namespace DataRecoveryDLL
         /// </summary>
         private void ReleaseResources()
         {
-            if (this.m_filgerMgr != null)
+            if (this.m_filterMgr != null)
             {
-                this.m_filgerMgr.clearFileList();
-                GlobalFunctions.ReleaseFilterMgr(this.m_filgerMgr);
-                this.m_filgerMgr = null;
+                this.m_filterMgr.clearFileList();
+                GlobalFunctions.ReleaseFilterMgr(this.m_filterMgr);
+                this.m_filterMgr = null;
             }
             List<IItemInfoBase> m_resultList = this.m_resultList;
             if (m_resultList != null)
@@ -55,12 +55,12 @@ namespace DataRecoveryDLL
 
         public void AddItems([In] IItemInfoBase obj)
         {
-            if ((this.m_filgerMgr != null) && (obj != null))
+            if ((this.m_filterMgr != null) && (obj != null))
             {
                 // Names are lower-cased here and the key in StartSearch, which makes the match
                 // case-insensitive.
                 string name = obj.Name.ToLower();
-                this.m_filgerMgr.addFile(name, obj);
+                this.m_filterMgr.addFile(name, obj);
             }
         }
 
@@ -68,9 +68,9 @@ namespace DataRecoveryDLL
         {
             this.m_stopFlag = false;
             this.m_resultList.Clear();
-            if (this.m_filgerMgr != null)
+            if (this.m_filterMgr != null)
             {
-                this.m_filgerMgr.clearFileList();
+                this.m_filterMgr.clearFileList();
             }
         }
 
@@ -80,13 +80,13 @@ namespace DataRecoveryDLL
         /// </summary>
         public virtual void StartSearch([In] string key)
         {
-            if ((this.m_filgerMgr != null) && (key != null))
+            if ((this.m_filterMgr != null) && (key != null))
             {
                 this.m_stopFlag = false;
                 this.m_resultList.Clear();
                 string filterKey = key.ToLower();
-                this.m_filgerMgr.setFilterKey(filterKey);
-                this.m_filgerMgr.startFilter();
+                this.m_filterMgr.setFilterKey(filterKey);
+                this.m_filterMgr.startFilter();
             }
         }
 
@@ -96,10 +96,10 @@ namespace DataRecoveryDLL
         /// </summary>
         public virtual void Stop()
         {
-            if (this.m_filgerMgr != null)
+            if (this.m_filterMgr != null)
             {
                 this.m_stopFlag = true;
-                this.m_filgerMgr.cancelFilter();
+                this.m_filterMgr.cancelFilter();
             }
         }
 
@@ -114,13 +114,13 @@ namespace DataRecoveryDLL
         /// requires every indexed object to be an IItemInfoBase.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        public virtual bool FindMeetItem([In] string name, [In] object pFIleInfo)
+        public virtual bool FindMeetItem([In] string name, [In] object fileInfo)
         {
             if (this.m_stopFlag)
             {
                 return false;
             }
-            this.m_resultList.Add((IItemInfoBase)pFIleInfo);
+            this.m_resultList.Add((IItemInfoBase)fileInfo);
             return true;
         }
 

@@ -13,7 +13,7 @@ namespace LibSearchFileNameCLR
         /// Marshalled as a one-byte boolean; returning false asks the filter to stop walking.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
-        bool FindMeetItem(string name, object pFIleInfo);
+        bool FindMeetItem(string name, object fileInfo);
     }
 
     public interface IFilterMgr
