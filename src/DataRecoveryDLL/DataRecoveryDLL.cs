@@ -383,10 +383,10 @@ namespace DataRecoveryDLL
         protected void raise_USBDetectRemovedEvent(object sender, string et)
         {
             //usb分区卸载事件的委托
-            var value0 = _usbDetectRemovedEvent;
-            if (value0 != null)
+            var handler = _usbDetectRemovedEvent;
+            if (handler != null)
             {
-                value0.Invoke(sender, et);
+                handler.Invoke(sender, et);
             }
         }
 
@@ -410,10 +410,10 @@ namespace DataRecoveryDLL
         protected void raise_USBDetectMountedEvent(object sender, string et)
         {
             //usb分区挂载事件的委托
-            var value0 = _usbDetectMountedEvent;
-            if (value0 != null)
+            var handler = _usbDetectMountedEvent;
+            if (handler != null)
             {
-                value0.Invoke(sender, et);
+                handler.Invoke(sender, et);
             }
         }
 
@@ -436,10 +436,10 @@ namespace DataRecoveryDLL
         protected void raise_DetectPartitionFormatEvent(object sender, string et)
         {
             //监测分区格式化改变事件的委托
-            var value1 = _detectPartitionFormatEvent;
-            if (value1 != null)
+            var handler = _detectPartitionFormatEvent;
+            if (handler != null)
             {
-                value1.Invoke(sender, et);
+                handler.Invoke(sender, et);
             }
         }
 
@@ -454,11 +454,11 @@ namespace DataRecoveryDLL
             System.Collections.Generic.List<string> last_drive_info = new System.Collections.Generic.List<string>();
 
             System.IO.DriveInfo[] last_drive_list = System.IO.DriveInfo.GetDrives();
-            for (int index1 = 0; index1 < last_drive_list.Length; ++index1)
+            for (int index = 0; index < last_drive_list.Length; ++index)
             {
                 try
                 {
-                    last_drive_info.Add(last_drive_list[index1].DriveFormat);
+                    last_drive_info.Add(last_drive_list[index].DriveFormat);
                 }
                 catch (Exception)
                 {

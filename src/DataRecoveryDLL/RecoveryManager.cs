@@ -29,14 +29,14 @@ namespace DataRecoveryDLL
                 this.m_recoveryProgressHandler = (RecoveryProgressChangedEvent)Delegate.Remove(this.m_recoveryProgressHandler, value);
             }
         }
-        protected void raise_RecoveryProgressEvent( object value0, RecoveryProgressMessageEventArgs value1)
+        protected void raise_RecoveryProgressEvent(object sender, RecoveryProgressMessageEventArgs args)
         {
             // Copy the delegate first so a handler removed on another thread between the null
             // check and the call cannot cause a null invocation.
-            RecoveryProgressChangedEvent D = this.m_recoveryProgressHandler;
-            if (D != null)
+            RecoveryProgressChangedEvent handler = this.m_recoveryProgressHandler;
+            if (handler != null)
             {
-                D(value0, value1);
+                handler(sender, args);
             }
         }
 
@@ -67,10 +67,10 @@ namespace DataRecoveryDLL
             // Clears the pause and stop flags and both size counters, so totals from a previous
             // run never leak into this one.
             Reset();
-            int num = 0;
+            int result = 0;
             if ((files != null) && (savePath != null))
             {
-                int num3 = 0;
+                int sumIndex = 0;
                 if (0 < files.Count)
                 {
                     // Totals every file's size before copying begins, so progress can be measured
@@ -78,13 +78,13 @@ namespace DataRecoveryDLL
                     while (!this.m_stopFlag)
                     {
                         // Null entries are passed over, as the copy loop below skips them.
-                        FileDataInfo info2 = files[num3];
-                        if (info2 != null)
+                        FileDataInfo file = files[sumIndex];
+                        if (file != null)
                         {
-                            this.m_totalSize += info2.Size;
+                            this.m_totalSize += file.Size;
                         }
-                        num3++;
-                        if (num3 >= files.Count)
+                        sumIndex++;
+                        if (sumIndex >= files.Count)
                         {
                             break;
                         }
@@ -93,27 +93,27 @@ namespace DataRecoveryDLL
                 DateTime now = DateTime.Now;
                 // Start time of this batch, kept for timing against the progress made.
                 this.m_baseDateTime = now;
-                for (int num2 = 0; (num2 < files.Count) && !this.m_stopFlag; num2++)
+                for (int index = 0; (index < files.Count) && !this.m_stopFlag; index++)
                 {
-                    info = files[num2];
+                    info = files[index];
                     this.m_curRecoveryFileInfo = info;
                     if (info == null)
                     {
                         continue;
                     }
                     // info is passed by ref, so the callee may replace the entry being processed.
-                    num = RecoveryFile(info.DiskIndex, info.PartitionIndex, savePath, ref info, cover);
+                    result = RecoveryFile(info.DiskIndex, info.PartitionIndex, savePath, ref info, cover);
                     // Results 3 and 4 abort the batch only if the source partition has vanished;
                     // otherwise the failure is absorbed and the next file is tried.
-                    if ((3 == num) || (4 == num))
+                    if ((3 == result) || (4 == result))
                     {
                         if (!DiskManagerBase.Instance().CheckPartitionIsExist(info.DiskIndex, info.PartitionIndex))
                         {
                             break;
                         }
-                        num = 0;
+                        result = 0;
                     }
-                    else if (6 == num)
+                    else if (6 == result)
                     {
                         // Result 6 is checked against the partition that holds the save path, not
                         // the source partition.
@@ -123,7 +123,7 @@ namespace DataRecoveryDLL
                         {
                             break;
                         }
-                        num = 0;
+                        result = 0;
                         Thread.Sleep(10);
                     }
                     // Pause is polled every 200 ms between files, so a file already being copied
@@ -136,14 +136,14 @@ namespace DataRecoveryDLL
             }
             else
             {
-                num = -1;
+                result = -1;
             }
             // A stop overrides any per-file result, so callers can tell cancellation from failure.
             if (this.m_stopFlag)
             {
-                num = -2;
+                result = -2;
             }
-            return num;
+            return result;
         }
 
         public void Pause()
@@ -240,7 +240,7 @@ namespace DataRecoveryDLL
         /// </summary>
         private string InvalidCharsProcessor(string fullName)
         {
-            string str = fullName;
+            string result = fullName;
             if (fullName != null)
             {
                 string dir = GlobalFunctions.GetDirectoryPath(fullName);
@@ -253,9 +253,9 @@ namespace DataRecoveryDLL
                 {
                     file = file.Replace(s_invalidName[i], '_');
                 }
-                str = Path.Combine(dir, file);
+                result = Path.Combine(dir, file);
             }
-            return str;
+            return result;
         }
 
         protected virtual void Dispose([In, MarshalAs(UnmanagedType.U1)] bool disposing)

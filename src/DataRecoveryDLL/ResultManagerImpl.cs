@@ -93,42 +93,42 @@ namespace DataRecoveryDLL
                 List<FolderDataInfo> m_subRootNodes = this.m_subRootNodes;
                 if (m_subRootNodes != null)
                 {
-                    int num5 = 0;
+                    int nodeIndex = 0;
                     if (0 < m_subRootNodes.Count)
                     {
                         do
                         {
-                            FolderDataInfo item = this.m_subRootNodes[num5];
+                            FolderDataInfo item = this.m_subRootNodes[nodeIndex];
                             this.m_rootFolderInfo.ChildFolder.Add(item);
                             item.ParentFolder = this.m_rootFolderInfo;
                             // Add throws on a duplicate path; this only runs while the root is
                             // empty, after ClearData has cleared the map.
                             this.m_pathsData.Add(item.FullPath, item);
                             list.Add(item);
-                            num5++;
+                            nodeIndex++;
                         }
-                        while (num5 < m_subRootNodes.Count);
+                        while (nodeIndex < m_subRootNodes.Count);
                     }
                 }
             }
-            int num = 0;
+            int index = 0;
             if (0 < count)
             {
                 // Processes min(fileCount, count) files; with count 10 and fileCount 4, entries 0
                 // to 3 are handled.
-                while (num < fileCount)
+                while (index < fileCount)
                 {
-                    FolderDataInfo info6;
-                    FileDataInfo info = (FileDataInfo)this.m_fileListBuffer[num];
+                    FolderDataInfo parent;
+                    FileDataInfo info = (FileDataInfo)this.m_fileListBuffer[index];
                     GlobalFunctions.ProcessedFileCount = GlobalFunctions.ProcessedFileCount + 1;
                     
-                    string fullPath = GlobalFunctions.GetDirectoryPath(info.FullPath);
+                    string folderPath = GlobalFunctions.GetDirectoryPath(info.FullPath);
                     string path;
-                    if (fullPath != null)
+                    if (folderPath != null)
                     {
-                        path = fullPath;
+                        path = folderPath;
                         Stack<FolderDataInfo> stack = new Stack<FolderDataInfo>();
-                        bool flag = false;
+                        bool joinRoot = false;
                         // Walks upward from the file's directory, creating nodes until it reaches
                         // a path already in the tree or one allowed to hang off the root.
                         while (!this.m_pathsData.ContainsKey(path))
@@ -136,11 +136,11 @@ namespace DataRecoveryDLL
                             FolderDataInfo item = new FolderDataInfo();
                             item.Size = 0L;
                             item.Type = ItemType.TAG_ITEM_TYPE_FOLDER;
-                            string str4 = GlobalFunctions.GetFileName(path);
+                            string fileName = GlobalFunctions.GetFileName(path);
                             string name;
-                            if (str4.Length != 0)
+                            if (fileName.Length != 0)
                             {
-                                name = str4;
+                                name = fileName;
                             }
                             else
                             {
@@ -172,13 +172,13 @@ namespace DataRecoveryDLL
                                 if (path == null)
                                 {
                                     // The walk passed the drive root, which then hangs off Root.
-                                    flag = true;
+                                    joinRoot = true;
                                     break;
                                 }
                             }
                             else
                             {
-                                flag = true;
+                                joinRoot = true;
                                 break;
                             }
                         }
@@ -186,38 +186,38 @@ namespace DataRecoveryDLL
                         {
                             // When the topmost new node may join the root it hangs off Root;
                             // otherwise it attaches to the existing folder where the walk stopped.
-                            if (flag)
+                            if (joinRoot)
                             {
-                                info6 = stack.Pop();
-                                this.m_rootFolderInfo.ChildFolder.Add(info6);
-                                info6.ParentFolder = this.m_rootFolderInfo;
-                                list.Add(info6);
+                                parent = stack.Pop();
+                                this.m_rootFolderInfo.ChildFolder.Add(parent);
+                                parent.ParentFolder = this.m_rootFolderInfo;
+                                list.Add(parent);
                             }
                             else
                             {
-                                info6 = this.m_pathsData[path];
+                                parent = this.m_pathsData[path];
                             }
                             if (stack.Count != 0)
                             {
                                 do
                                 {
-                                    FolderDataInfo info2 = stack.Pop();
-                                    info2.ParentFolder = info6;
-                                    info6.ChildFolder.Add(info2);
-                                    info6 = info2;
-                                    list.Add(info2);
+                                    FolderDataInfo child = stack.Pop();
+                                    child.ParentFolder = parent;
+                                    parent.ChildFolder.Add(child);
+                                    parent = child;
+                                    list.Add(child);
                                 }
                                 while (stack.Count != 0);
                             }
                         }
-                        if (this.m_pathsData.ContainsKey(fullPath))
+                        if (this.m_pathsData.ContainsKey(folderPath))
                         {
-                            FolderDataInfo info3 = this.m_pathsData[fullPath];
-                            if (info3 != null)
+                            FolderDataInfo folder = this.m_pathsData[folderPath];
+                            if (folder != null)
                             {
-                                info3.ChildFiles.Add(info);
-                                info.ParentFolder = info3;
-                                FolderDataInfo parentFolder = info3;
+                                folder.ChildFiles.Add(info);
+                                info.ParentFolder = folder;
+                                FolderDataInfo parentFolder = folder;
                                 // The file count and size are added to every ancestor up to Root,
                                 // so each folder's totals cover its whole subtree.
                                 do
@@ -232,41 +232,41 @@ namespace DataRecoveryDLL
                         }
                         list.Add(info);
                     }
-                    num++;
-                    if (num >= count)
+                    index++;
+                    if (index >= count)
                     {
                         break;
                     }
                 }
             }
             Monitor.Enter(this.m_fileListBuffer);
-            int num2 = 0;
+            int processedCount = 0;
             // Removes exactly the number of entries processed: min(count, fileCount).
             if (count >= fileCount)
             {
-                num2 = fileCount;
+                processedCount = fileCount;
             }
             else
             {
-                num2 = count;
+                processedCount = count;
             }
-            this.m_fileListBuffer.RemoveRange(0, num2);
+            this.m_fileListBuffer.RemoveRange(0, processedCount);
             Monitor.Exit(this.m_fileListBuffer);
             // New items are indexed for name search as the tree grows, so a search covers every
             // item built so far.
             if (this.m_searchMgr != null)
             {
-                ulong num6 = (ulong)list.Count;
-                ulong num7 = 0L;
-                if (0UL < num6)
+                ulong itemCount = (ulong)list.Count;
+                ulong itemIndex = 0L;
+                if (0UL < itemCount)
                 {
                     do
                     {
-                        IItemInfoBase obj2 = list[(int)num7];
-                        this.m_searchMgr.AddItems(obj2);
-                        num7++;
+                        IItemInfoBase item = list[(int)itemIndex];
+                        this.m_searchMgr.AddItems(item);
+                        itemIndex++;
                     }
-                    while (num7 < num6);
+                    while (itemIndex < itemCount);
                 }
             }
             return list;
@@ -311,16 +311,16 @@ namespace DataRecoveryDLL
                 if (m_rootSubFolderPath != null)
                 {
                     m_rootSubFolderPath.Clear();
-                    int num2 = 0;
+                    int index = 0;
                     if (0 < paths.Count)
                     {
                         do
                         {
                             // Stored lower-cased to match the ToLower lookup in CanJoinRoot.
-                            this.m_rootSubFolderPath.Add(paths[num2].ToLower());
-                            num2++;
+                            this.m_rootSubFolderPath.Add(paths[index].ToLower());
+                            index++;
                         }
-                        while (num2 < paths.Count);
+                        while (index < paths.Count);
                     }
                 }
             }
@@ -361,7 +361,7 @@ namespace DataRecoveryDLL
         [return: MarshalAs(UnmanagedType.U1)]
         private bool CanJoinRoot([In] string path, [In, MarshalAs(UnmanagedType.U1)] bool isLostFolder)
         {
-            bool flag = false;
+            bool canJoin = false;
             DataTreeMode mode = this.m_treeMode;
             if (mode == DataTreeMode.TAG_TREE_MODE_PATH)
             {
@@ -373,16 +373,16 @@ namespace DataRecoveryDLL
                         return false;
                     }
                 }
-                flag = true;
+                canJoin = true;
             }
             else if ((mode >= DataTreeMode.TAG_TREE_MODE_ALL) && (mode < DataTreeMode.TAG_TREE_MODE_PATH))
             {
                 if (GlobalFunctions.GetDirectoryPath(path) == null)
                 {
-                    flag = true;
+                    canJoin = true;
                 }
             }
-            return flag;
+            return canJoin;
         }
         /// <summary>
         /// A folder counts as lost only for a lost file whose path contains "Lost location" and is
@@ -391,20 +391,20 @@ namespace DataRecoveryDLL
         [return: MarshalAs(UnmanagedType.U1)]
         private bool JudgePathIsLost([In] string path, [In, MarshalAs(UnmanagedType.U1)] bool fileIsLost)
         {
-            bool flag = false;
+            bool isLost = false;
             if (path == null)
             {
                 return false;
             }
             if (fileIsLost && (-1 != path.IndexOf("Lost location")))
             {
-                int num = "Lost location".Length + 3;
-                if (path.Length == num)
+                int lostPathLength = "Lost location".Length + 3;
+                if (path.Length == lostPathLength)
                 {
-                    flag = true;
+                    isLost = true;
                 }
             }
-            return flag;
+            return isLost;
         }
 
         protected virtual void Dispose([In, MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -26,12 +26,12 @@ namespace DataRecoveryDLL
                 this.m_scanProgressHandler = (ScanProgressChangedEvent)Delegate.Remove(this.m_scanProgressHandler, value);
             }
         }
-        protected void raise_ScanProgressEvent( object value0, ScanProgressMessageEventArgs value1)
+        protected void raise_ScanProgressEvent(object sender, ScanProgressMessageEventArgs args)
         {
-            ScanProgressChangedEvent D = this.m_scanProgressHandler;
-            if (D != null)
+            ScanProgressChangedEvent handler = this.m_scanProgressHandler;
+            if (handler != null)
             {
-                D(value0, value1);
+                handler(sender, args);
             }
         }
 
@@ -106,14 +106,14 @@ namespace DataRecoveryDLL
         /// </summary>
         public int ScanTarget([In] PartitionDataInfo partition, [In] ScanMode scanMode)
         {
-            int num2;
+            int result;
             if (partition == null)
             {
-                num2 = -1;
+                result = -1;
             }
             else if (partition.DiskInfo == null)
             {
-                num2 = -2;
+                result = -2;
             }
             else
             {
@@ -122,9 +122,9 @@ namespace DataRecoveryDLL
                 // With one preset root, whole-tree mode lets the drive root attach under Root.
                 this.m_resultImpl.SetAssemblyMode(DataTreeMode.TAG_TREE_MODE_ALL, lists);
                 this.m_scanningPartitions.Add(partition);
-                num2 = this.ScanPartition(partition, scanMode);
+                result = this.ScanPartition(partition, scanMode);
             }
-            return num2;
+            return result;
         }
 
         /// <summary>
@@ -231,29 +231,29 @@ namespace DataRecoveryDLL
         /// </summary>
         private int ScanTargetPC([In] ScanMode scanMode)
         {
-            int num;
+            int partIndex;
             List<PartitionDataInfo> partitionLists = new List<PartitionDataInfo>();
             int localDiskCount = DiskManagerBase.Instance().GetLocalDiskCount();
-            int num4 = 0;
+            int diskIndex = 0;
             if (0 < localDiskCount)
             {
                 do
                 {
-                    DiskDataInfo localDiskInfo = DiskManagerBase.Instance().GetLocalDiskInfo(num4);
+                    DiskDataInfo localDiskInfo = DiskManagerBase.Instance().GetLocalDiskInfo(diskIndex);
                     int count = localDiskInfo.PartitionsInfo.Count;
-                    num = 0;
+                    partIndex = 0;
                     if (0 < count)
                     {
                         do
                         {
-                            partitionLists.Add(localDiskInfo.PartitionsInfo[num]);
-                            num++;
+                            partitionLists.Add(localDiskInfo.PartitionsInfo[partIndex]);
+                            partIndex++;
                         }
-                        while (num < count);
+                        while (partIndex < count);
                     }
-                    num4++;
+                    diskIndex++;
                 }
-                while (num4 < localDiskCount);
+                while (diskIndex < localDiskCount);
             }
             if (this.m_partitionComparison == null)
             {
@@ -261,7 +261,7 @@ namespace DataRecoveryDLL
             }
             partitionLists.Sort(this.m_partitionComparison);
             this.m_scanningPartitions.AddRange(partitionLists);
-            int num2 = this.ScanPartitions(partitionLists, scanMode);
+            int result = this.ScanPartitions(partitionLists, scanMode);
             if (partitionLists != null)
             {
                 IDisposable disposable = partitionLists as IDisposable;
@@ -270,7 +270,7 @@ namespace DataRecoveryDLL
                     disposable.Dispose();
                 }
             }
-            return num2;
+            return result;
         }
 
         private int ScanPartitions([In] List<PartitionDataInfo> partitions, [In] ScanMode scanMode)
@@ -283,12 +283,12 @@ namespace DataRecoveryDLL
             // partition scanned.
             this.m_willScanPartitionCount = partitions.Count;
             int result = 0;
-            int num2 = 0;
+            int index = 0;
             if (0 < partitions.Count)
             {
                 do
                 {
-                    PartitionDataInfo info = partitions[num2];
+                    PartitionDataInfo info = partitions[index];
                     result = this.ScanPartition(info, scanMode);
                     // Result 7 or -3 stops the remaining partitions; any other result moves on to
                     // the next.
@@ -296,9 +296,9 @@ namespace DataRecoveryDLL
                     {
                         break;
                     }
-                    num2++;
+                    index++;
                 }
-                while (num2 < partitions.Count);
+                while (index < partitions.Count);
             }
             return result;
         }
@@ -370,19 +370,19 @@ namespace DataRecoveryDLL
                 {
                     return false;
                 }
-                int num2 = 0;
+                int index = 0;
                 if (0 < this.m_filters.Count)
                 {
                     do
                     {
-                        string str = this.m_filters[num2];
-                        if (0 == path.IndexOf(str, StringComparison.InvariantCultureIgnoreCase))
+                        string filter = this.m_filters[index];
+                        if (0 == path.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase))
                         {
                             return true;
                         }
-                        num2++;
+                        index++;
                     }
-                    while (num2 < this.m_filters.Count);
+                    while (index < this.m_filters.Count);
                 }
                 return false;
             }
