@@ -28,7 +28,6 @@ internal class tagNote : IDisposable
     {
         this.m_obj = null;
         this.m_next = null;
-        sbyte* m_name = this.m_name;
         if (m_name != null)
         {
             GlobalFunctions.FreeMemory(m_name);

@@ -90,9 +90,8 @@ namespace DataRecoveryDLL
                         }
                     }
                 }
-                DateTime now = DateTime.Now;
                 // Start time of this batch, kept for timing against the progress made.
-                this.m_baseDateTime = now;
+                this.m_baseDateTime = DateTime.Now;
                 for (int index = 0; (index < files.Count) && !this.m_stopFlag; index++)
                 {
                     info = files[index];

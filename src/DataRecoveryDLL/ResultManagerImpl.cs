@@ -34,37 +34,13 @@ namespace DataRecoveryDLL
 
         private void ReleaseResources()
         {
-            List<IItemInfoBase> m_fileListBuffer = this.m_fileListBuffer;
             if (m_fileListBuffer != null)
             {
                 m_fileListBuffer.Clear();
-                IDisposable disposable = this.m_fileListBuffer as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
                 this.m_fileListBuffer = null;
             }
-            FolderDataInfo m_rootFolderInfo = this.m_rootFolderInfo;
-            if (m_rootFolderInfo != null)
-            {
-                IDisposable disposable2 = m_rootFolderInfo as IDisposable;
-                if (disposable2 != null)
-                {
-                    disposable2.Dispose();
-                }
-                this.m_rootFolderInfo = null;
-            }
-            List<string> m_rootSubFolderPath = this.m_rootSubFolderPath;
-            if (m_rootSubFolderPath != null)
-            {
-                IDisposable disposable3 = m_rootSubFolderPath as IDisposable;
-                if (disposable3 != null)
-                {
-                    disposable3.Dispose();
-                }
-                this.m_rootSubFolderPath = null;
-            }
+            this.m_rootFolderInfo = null;
+            this.m_rootSubFolderPath = null;
             this.m_pathsData.Clear();
         }
 
@@ -90,7 +66,6 @@ namespace DataRecoveryDLL
             // files below them find an existing parent.
             if ((this.m_rootFolderInfo.ChildFolder.Count == 0) && (this.m_rootFolderInfo.ChildFiles.Count == 0))
             {
-                List<FolderDataInfo> m_subRootNodes = this.m_subRootNodes;
                 if (m_subRootNodes != null)
                 {
                     int nodeIndex = 0;
@@ -120,7 +95,7 @@ namespace DataRecoveryDLL
                 {
                     FolderDataInfo parent;
                     FileDataInfo info = (FileDataInfo)this.m_fileListBuffer[index];
-                    GlobalFunctions.ProcessedFileCount = GlobalFunctions.ProcessedFileCount + 1;
+                    GlobalFunctions.ProcessedFileCount++;
                     
                     string folderPath = GlobalFunctions.GetDirectoryPath(info.FullPath);
                     string path;
@@ -222,8 +197,7 @@ namespace DataRecoveryDLL
                                 // so each folder's totals cover its whole subtree.
                                 do
                                 {
-                                    ulong num3 = parentFolder.AllSubFileCount + 1L;
-                                    parentFolder.AllSubFileCount = num3;
+                                    parentFolder.AllSubFileCount++;
                                     parentFolder.Size += info.Size;
                                     parentFolder = parentFolder.ParentFolder;
                                 }
@@ -256,13 +230,13 @@ namespace DataRecoveryDLL
             // item built so far.
             if (this.m_searchMgr != null)
             {
-                ulong itemCount = (ulong)list.Count;
-                ulong itemIndex = 0L;
-                if (0UL < itemCount)
+                int itemCount = list.Count;
+                int itemIndex = 0;
+                if (0 < itemCount)
                 {
                     do
                     {
-                        IItemInfoBase item = list[(int)itemIndex];
+                        IItemInfoBase item = list[itemIndex];
                         this.m_searchMgr.AddItems(item);
                         itemIndex++;
                     }
@@ -307,7 +281,6 @@ namespace DataRecoveryDLL
         {
             if (paths != null)
             {
-                List<string> m_rootSubFolderPath = this.m_rootSubFolderPath;
                 if (m_rootSubFolderPath != null)
                 {
                     m_rootSubFolderPath.Clear();
@@ -367,7 +340,6 @@ namespace DataRecoveryDLL
             {
                 if (!isLostFolder)
                 {
-                    List<string> m_rootSubFolderPath = this.m_rootSubFolderPath;
                     if ((m_rootSubFolderPath == null) || ((m_rootSubFolderPath.Count == 0) || (-1 == this.m_rootSubFolderPath.IndexOf(path.ToLower()))))
                     {
                         return false;

@@ -66,38 +66,18 @@ namespace DataRecoveryDLL
 
         private void ReleaseResources()
         {
-            ResultManagerImpl m_resultImpl = this.m_resultImpl;
             if (m_resultImpl != null)
             {
                 m_resultImpl.Dispose();
                 this.m_resultImpl = null;
             }
-            List<string> m_filters = this.m_filters;
-            if (m_filters != null)
-            {
-                IDisposable disposable = m_filters as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
-                this.m_filters = null;
-            }
-            SearchManagerImpl m_searchMgrImpl = this.m_searchMgrImpl;
+            this.m_filters = null;
             if (m_searchMgrImpl != null)
             {
                 m_searchMgrImpl.Dispose();
                 this.m_searchMgrImpl = null;
             }
-            List<PartitionDataInfo> m_scanningPartitions = this.m_scanningPartitions;
-            if (m_scanningPartitions != null)
-            {
-                IDisposable disposable2 = m_scanningPartitions as IDisposable;
-                if (disposable2 != null)
-                {
-                    disposable2.Dispose();
-                }
-                this.m_scanningPartitions = null;
-            }
+            this.m_scanningPartitions = null;
         }
 
         /// <summary>
@@ -261,16 +241,7 @@ namespace DataRecoveryDLL
             }
             partitionLists.Sort(this.m_partitionComparison);
             this.m_scanningPartitions.AddRange(partitionLists);
-            int result = this.ScanPartitions(partitionLists, scanMode);
-            if (partitionLists != null)
-            {
-                IDisposable disposable = partitionLists as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
-            }
-            return result;
+            return this.ScanPartitions(partitionLists, scanMode);
         }
 
         private int ScanPartitions([In] List<PartitionDataInfo> partitions, [In] ScanMode scanMode)

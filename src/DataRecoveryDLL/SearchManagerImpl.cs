@@ -40,15 +40,9 @@ namespace DataRecoveryDLL
                 GlobalFunctions.ReleaseFilterMgr(this.m_filterMgr);
                 this.m_filterMgr = null;
             }
-            List<IItemInfoBase> m_resultList = this.m_resultList;
             if (m_resultList != null)
             {
                 m_resultList.Clear();
-                IDisposable disposable = this.m_resultList as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
                 this.m_resultList = null;
             }
         }
